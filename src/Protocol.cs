@@ -343,6 +343,7 @@ namespace ZENVIRO
                                 if (0xFF == rxByte[0])
                                 {
                                     byteCounter = 0;
+                                    checkMask = false;
                                     continue;
                                 }
                                 else
