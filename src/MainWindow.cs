@@ -9,6 +9,26 @@ namespace ZENVIRO
     public delegate void FilenameChangedEventHandler( object sender, FilenameChangedEventArgs args );
     public delegate void VersionControlChangedEventHandler( object sender, VersionControlChangedEventArgs args );
 
+    public class FilenameChangedEventArgs : EventArgs
+    {
+        public string Filename { get; private set; }
+
+        public FilenameChangedEventArgs( string filename )
+        {
+            Filename = filename;
+        }
+    }
+
+    public class VersionControlChangedEventArgs : EventArgs
+    {
+        public bool Status { get; private set; }
+
+        public VersionControlChangedEventArgs( bool status )
+        {
+            Status = status;
+        }
+    }
+
     interface IMainWindow
     {
         event EventHandler StartUpdate;
