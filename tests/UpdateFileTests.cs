@@ -18,8 +18,9 @@ namespace ZENVIRO.Tests
         private static readonly byte[] Images = Enumerable.Range(0x40, 16).Select(i => (byte)i).ToArray();
 
         private const string Table =
-            "4,001,660;V1.0;SEL1 charger;1.2.3;4;3;256;10;;0;0;0;0\r\n" +
+            "4,001,660;V1.0;SEL1 charger;1.2.3;4;3;256;10;;2;0;0;0\r\n" +
             "4,071,055;V2.0;Twin charger;2.0.1;8;2;256;10;1.1.0;2;3;266;6\n" +
+            "4,001,694;V1.0;Cut charger;1.0.0;4;3;266;7;;0;0;0;0\n" +
             "\n";
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -87,7 +88,7 @@ namespace ZENVIRO.Tests
         }
 
         [Fact]
-        public void UnknownSetupsAndMissingDisplaysAreRefused()
+        public void UnknownSetupsMissingDisplaysAndCutImagesAreRefused()
         {
             UpdateFile file = Write("BCF;1;2026.12\n" + Table, Key);
             Assert.True(file.CheckUpdateFile());
@@ -97,6 +98,7 @@ namespace ZENVIRO.Tests
             Assert.Null(file.GetDeviceData("4,001,660", "V2.0"));
             Assert.False(file.ReadFirmware("4,001,668", UpdateFile.Device.Charger, "V1.0"));
             Assert.False(file.ReadFirmware("4,001,660", UpdateFile.Device.Display, "V1.0"));
+            Assert.False(file.ReadFirmware("4,001,694", UpdateFile.Device.Charger, "V1.0"));
         }
 
         [Fact]
