@@ -1558,9 +1558,9 @@ namespace ZENVIRO
                     else if (displayInProgrammingModus)
                     {
                         updateDisplayStates = UpdateDisplayStates.EnterNormalModeAfterError;
-                        // Display_EnterProgrammingMode is sent as the first recovery step from the
-                        // programming state.
-                        _commands.Display_EnterProgrammingMode();
+                        // As on the normal path, the display leaves programming mode for its
+                        // normal bootloader mode before it exits the bootloader.
+                        _commands.Display_EnterNormalBootloaderMode();
                     }
                     else
                     {
