@@ -48,7 +48,6 @@ namespace ZENVIRO.Tests
             using (Aes aes = Aes.Create())
             {
                 aes.Key = key;
-                aes.IV = Iv;
                 File.WriteAllBytes(filename, aes.EncryptCbc(content, Iv, PaddingMode.PKCS7));
             }
 
