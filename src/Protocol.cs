@@ -453,6 +453,7 @@ namespace ZENVIRO
             if (this._closingOn)
             {
                 this._usb.Close();
+                this._readSyncEvents.ExitThreadEvent.Set();
                 return false;
             }
 

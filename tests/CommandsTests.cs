@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 using static ZENVIRO.Commands;
 
@@ -168,6 +170,28 @@ namespace ZENVIRO.Tests
 
             NewCommands().CheckCommunication();
             Assert.Equal(ECommands.CheckCommunication, Next<SendErrorEventArgs>("SendError").Command);
+        }
+
+        [Fact]
+        public void CloseDeferredBySendEndsTheReadThread()
+        {
+            using (FakeDevice device = new FakeDevice())
+            {
+                Protocol protocol = new Protocol();
+                Assert.True(protocol.OpenCOM());
+                BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                Thread reader = (Thread)typeof(Protocol).GetField("_readThread", flags).GetValue(protocol);
+                FieldInfo sending = typeof(Protocol).GetField("_sendingOn", flags);
+
+                // CloseCOM during a send only marks the close; the next SendPacket carries it out.
+                sending.SetValue(protocol, true);
+                protocol.CloseCOM();
+                sending.SetValue(protocol, false);
+                Assert.False(protocol.SendPacket(new Protocol.Packet(2, 7, 0, null)));
+
+                Assert.False(protocol.IsConnected());
+                Assert.True(reader.Join(3000), "the read thread still runs after the close");
+            }
         }
 
         [Fact]
