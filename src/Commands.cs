@@ -60,6 +60,13 @@ namespace ZENVIRO
                 this._timeoutValue = value;
                 if (this._timeoutTimer != null)
                 {
+                    // A one-shot timer that has fired keeps its underlying timer, which a new
+                    // Interval would re-arm; Start and Stop release it when no command is pending.
+                    if (!this._timeoutTimer.Enabled)
+                    {
+                        this._timeoutTimer.Start();
+                        this._timeoutTimer.Stop();
+                    }
                     // System.Timers.Timer rejects an interval of zero or less, so callers must
                     // keep this value positive.
                     this._timeoutTimer.Interval = _timeoutValue;

@@ -166,6 +166,11 @@ namespace ZENVIRO.Tests
                 commands.Charger_LeaveProgrammingMode();
                 device.ReadFrame();
                 Assert.Equal(ECommands.ChargerLeaveProgrammingMode, Next<SendErrorEventArgs>("TimeoutOccured").Command);
+
+                // A new timeout value must not fire the spent timer again.
+                commands.TimeoutValue = 300;
+                Tuple<string, EventArgs> spurious;
+                Assert.False(_events.TryTake(out spurious, 800), "a timeout came with no command pending");
             }
 
             NewCommands().CheckCommunication();
