@@ -298,7 +298,7 @@ namespace ZENVIRO
                 _receivingOn = true;
 
                 s.Restart();
-                // Reads byte by byte until a packet completes or no byte arrives for TimeOut ms;
+                // Reads byte by byte, packet after packet, until no byte arrives for TimeOut ms;
                 // each received byte restarts the stopwatch.
                 while ((s.ElapsedMilliseconds < TimeOut) && (!this._closingOn))
                 {
@@ -354,6 +354,7 @@ namespace ZENVIRO
                                     frameState = 2;
                                     byteCounter = 0;
                                     packetLength = 2;
+                                    checkMask = false;
                                     continue;
                                 }
                             }
@@ -410,14 +411,14 @@ namespace ZENVIRO
                                         catch (IndexOutOfRangeException)
                                         {
                                         }
-                                        // Only one packet is decoded per wake-up; bytes still
-                                        // buffered are read after the next RXCHAR event.
+                                        // Decoding goes on with the bytes still buffered, as
+                                        // no RXCHAR event may come for those.
                                         frameState = 2;
                                         byteCounter = 0;
                                         packetLength = 2;
                                         checkMask = false;
                                         s.Restart();
-                                        break;
+                                        continue;
                                     }
                                 }
                             }
