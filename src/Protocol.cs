@@ -107,6 +107,9 @@ namespace ZENVIRO
                                     //false, if still processing
         private bool _receivingOn;
         private bool _sendingOn;
+        // CloseCOM and the read thread check and set the flags above under this lock, so neither
+        // closes the port while the other is about to use it.
+        private readonly object _closeSync = new object();
 
 
         private bool _rtsStatus;
@@ -250,16 +253,19 @@ namespace ZENVIRO
         /// </summary>
         public void CloseCOM()
         {
-            if (this._usb.IsOpen)
+            lock (_closeSync)
             {
-                if (!_receivingOn && !_sendingOn)
+                if (this._usb.IsOpen)
                 {
-                    this._usb.Close();
-                    this._readSyncEvents.ExitThreadEvent.Set();
+                    if (!_receivingOn && !_sendingOn)
+                    {
+                        this._usb.Close();
+                        this._readSyncEvents.ExitThreadEvent.Set();
+                    }
                 }
-            }
 
-            this._closingOn = this._usb.IsOpen;
+                this._closingOn = this._usb.IsOpen;
+            }
         }
 
         public bool IsConnected()
@@ -289,13 +295,17 @@ namespace ZENVIRO
                 frameState = 2;
                 packetLength = 0;
 
-                if (this._closingOn)
+                lock (_closeSync)
                 {
-                    this._usb.Close();
-                    return;
-                }
+                    // A port that CloseCOM closed after the wake-up ends the thread as well.
+                    if (this._closingOn || !this._usb.IsOpen)
+                    {
+                        this._usb.Close();
+                        return;
+                    }
 
-                _receivingOn = true;
+                    _receivingOn = true;
+                }
 
                 s.Restart();
                 // Reads byte by byte, packet after packet, until no byte arrives for TimeOut ms;
@@ -427,12 +437,15 @@ namespace ZENVIRO
 
                 }
 
-                _receivingOn = false;
-
-                if (_closingOn)
+                lock (_closeSync)
                 {
-                    this._usb.Close();
-                    return;
+                    _receivingOn = false;
+
+                    if (_closingOn)
+                    {
+                        this._usb.Close();
+                        return;
+                    }
                 }
 
             }
