@@ -181,7 +181,7 @@ namespace ZENVIRO
                 return false;
 
             status = this._usb.OpenByDescription(this.UsbDescription);
-            if (status != (uint)FTDI.FT_STATUS.FT_OK)
+            if (status != FTDI.FT_STATUS.FT_OK)
                 return false;
 
             this._usb.Close();
@@ -208,7 +208,7 @@ namespace ZENVIRO
 
                 status = this._usb.OpenByDescription(this.UsbDescription);
 
-                if ((uint)FTDI.FT_STATUS.FT_OK == status)
+                if (FTDI.FT_STATUS.FT_OK == status)
                 {
                     // Statuses are OR-ed so any non-OK step leaves the combined status non-OK;
                     // this relies on FT_OK being zero.
@@ -226,10 +226,10 @@ namespace ZENVIRO
 
                     // The driver signals WakeUpEvent whenever a byte arrives, which wakes the read
                     // thread from WaitAny.
-                    status |= this._usb.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, (EventWaitHandle)_readSyncEvents.WakeUpEvent);
+                    status |= this._usb.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR, _readSyncEvents.WakeUpEvent);
                 }
 
-                if ((uint)FTDI.FT_STATUS.FT_OK == status)
+                if (FTDI.FT_STATUS.FT_OK == status)
                 {
                     _readThread = new Thread(DataReceived);
                     _readThread.Priority = ThreadPriority.Highest;
@@ -312,7 +312,7 @@ namespace ZENVIRO
                 // each received byte restarts the stopwatch.
                 while ((s.ElapsedMilliseconds < TimeOut) && (!this._closingOn))
                 {
-                    if ((uint)FTDI.FT_STATUS.FT_OK == this._usb.Read(rxByte, 1, ref countBytesRead))
+                    if (FTDI.FT_STATUS.FT_OK == this._usb.Read(rxByte, 1, ref countBytesRead))
                     {
                         // A read that returns no byte within UsbReadTimeout ends this burst and
                         // the thread goes back to waiting.
@@ -386,50 +386,48 @@ namespace ZENVIRO
                                 }
                                 else if ((byteCounter > 2) && (byteCounter > packetLength - 1))
                                 {
+                                    try
                                     {
-                                        try
+                                        // The CRC run over the whole packet including its own
+                                        // two bytes gives zero when the data is intact.
+                                        if (0 == CalcCrc_16(_readBuffer, (uint)packetLength))
                                         {
-                                            // The CRC run over the whole packet including its own
-                                            // two bytes gives zero when the data is intact.
-                                            if (0 == CalcCrc_16(_readBuffer, (uint)packetLength))
+                                            // Packets not addressed to PCID are still reported,
+                                            // but with Command replaced by FrameError and no
+                                            // data.
+                                            if (PCID == _readBuffer[2])
                                             {
-                                                // Packets not addressed to PCID are still reported,
-                                                // but with Command replaced by FrameError and no
-                                                // data.
-                                                if (PCID == _readBuffer[2])
+                                                byte[] data = null;
+                                                if (packetLength > Packet.MinimalLength)
                                                 {
-                                                    byte[] data = null;
-                                                    if (packetLength > 7)
-                                                    {
-                                                        data = new byte[packetLength - 7];
-                                                        // Data sits between the 5 header bytes and the 2 CRC
-                                                        // bytes, so packetLength 10 gives 3 data bytes at
-                                                        // offsets 5 to 7.
-                                                        Array.Copy(this._readBuffer, 5, data, 0, packetLength - 7);
-                                                    }
-                                                    OnPacketReceived(new PacketReceivedEventArgs(new Packet(this._readBuffer[2], this._readBuffer[3], this._readBuffer[4], data)));
+                                                    data = new byte[packetLength - Packet.MinimalLength];
+                                                    // Data sits between the 5 header bytes and the 2 CRC
+                                                    // bytes, so packetLength 10 gives 3 data bytes at
+                                                    // offsets 5 to 7.
+                                                    Array.Copy(this._readBuffer, 5, data, 0, packetLength - Packet.MinimalLength);
                                                 }
-                                                else
-                                                    OnPacketReceived(new PacketReceivedEventArgs(new Packet(this._readBuffer[2], this._readBuffer[3], FrameError, null)));
+                                                OnPacketReceived(new PacketReceivedEventArgs(new Packet(this._readBuffer[2], this._readBuffer[3], this._readBuffer[4], data)));
                                             }
                                             else
-                                                OnPacketReceived(new PacketReceivedEventArgs(new Packet(this._readBuffer[2], this._readBuffer[3], CRCError, null)));
+                                                OnPacketReceived(new PacketReceivedEventArgs(new Packet(this._readBuffer[2], this._readBuffer[3], FrameError, null)));
                                         }
-                                        catch (ArgumentNullException)
-                                        {
-                                        }
-                                        catch (IndexOutOfRangeException)
-                                        {
-                                        }
-                                        // Decoding goes on with the bytes still buffered, as
-                                        // no RXCHAR event may come for those.
-                                        frameState = 2;
-                                        byteCounter = 0;
-                                        packetLength = 2;
-                                        checkMask = false;
-                                        s.Restart();
-                                        continue;
+                                        else
+                                            OnPacketReceived(new PacketReceivedEventArgs(new Packet(this._readBuffer[2], this._readBuffer[3], CRCError, null)));
                                     }
+                                    catch (ArgumentNullException)
+                                    {
+                                    }
+                                    catch (IndexOutOfRangeException)
+                                    {
+                                    }
+                                    // Decoding goes on with the bytes still buffered, as
+                                    // no RXCHAR event may come for those.
+                                    frameState = 2;
+                                    byteCounter = 0;
+                                    packetLength = 2;
+                                    checkMask = false;
+                                    s.Restart();
+                                    continue;
                                 }
                             }
                         }
@@ -531,7 +529,7 @@ namespace ZENVIRO
             if (this._usb.IsOpen)
             {
                 status = this._usb.Write(escapedWriteBuffer.ToArray(), escapedWriteBuffer.Count, ref bytesSend);
-                if ((uint)FTDI.FT_STATUS.FT_OK != status)
+                if (FTDI.FT_STATUS.FT_OK != status)
                 {
                     _sendingOn = false;
                     this.CloseCOM();
@@ -544,7 +542,7 @@ namespace ZENVIRO
 
             _sendingOn = false;
 
-            if ((uint)FTDI.FT_STATUS.FT_OK != status)
+            if (FTDI.FT_STATUS.FT_OK != status)
                 return false;
 
             return true;
