@@ -184,7 +184,7 @@ namespace ZENVIRO
 
         public Updater(MainWindowPresenter presenter)
         {
-            // Versionsnummer f¸r die unterst¸tzte Dongle Software
+            // Versionsnummer für die unterstützte Dongle Software
             _versionUpdateDongleSupported = new SoftwareVersion(1,0,0);
 
             _presenter = presenter;
@@ -1087,8 +1087,7 @@ namespace ZENVIRO
             ushort checkBatteryDetectedCounter = 2;
             ushort pageCounter = 0;
             ushort byteCounter = 0;
-            ushort flashPage = 0;
-            ushort eepromAddress = 0;
+            ushort endEEPROMAdress = 0;
             ushort lastEEPROMAdress = 0;
 
             bool chargerInProgrammingModus = false;
@@ -1223,11 +1222,9 @@ namespace ZENVIRO
                             }
                             updateChargerStates = UpdateChargerStates.SaveLastFlashPageToEEPROM;
                             lastEEPROMAdress = _deviceAdresses.EEPROM.FirstEmptyAdress;
-                            // flashPage is reused here as the exclusive end EEPROM address of the
-                            // copy, not as a page index. For ATmega16 the copy spans 0x100 up to
-                            // 0x180 (128 bytes); for AT90Can32 it spans 0x200 up to 0x300 (256
-                            // bytes).
-                            flashPage = (ushort)(lastEEPROMAdress + _deviceAdresses.Flash.PageSize);
+                            // For ATmega16 the copy spans 0x100 up to 0x180 (128 bytes); for
+                            // AT90Can32 it spans 0x200 up to 0x300 (256 bytes).
+                            endEEPROMAdress = (ushort)(lastEEPROMAdress + _deviceAdresses.Flash.PageSize);
                             byteCounter = 0;
                             _commands.Charger_WriteEEPROM(lastEEPROMAdress, lastFlashPage[byteCounter]);
                             break;
@@ -1236,7 +1233,7 @@ namespace ZENVIRO
                             byteCounter++;
                             _presenter.ActualProgressValue++;
                             lastEEPROMAdress++;
-                            if (lastEEPROMAdress >= flashPage)
+                            if (lastEEPROMAdress >= endEEPROMAdress)
                             {
                                 updateChargerStates = UpdateChargerStates.SaveSetupNumberAndFirmwareVersionToEEPROM;
                                 byteCounter = 0;
@@ -1248,7 +1245,7 @@ namespace ZENVIRO
                                 try
                                 {
                                     int startIndex = 5;
-                                    for (int i = startIndex; i < 16 + startIndex; i++)
+                                    for (int i = startIndex; i < (int)DataLength.SetupArticleNumberLength + startIndex; i++)
                                     {
                                         // Unused tail bytes stay 0xFF, the value an erased EEPROM
                                         // holds, so a shorter setup number still compares equal
@@ -1259,12 +1256,12 @@ namespace ZENVIRO
                                     // copy, 0x180 on ATmega16 and 0x300 on AT90Can32, which is
                                     // also where SetDeviceAdresses points EEPROM.FirmwareVersion.
                                     lastEEPROMAdress = (ushort)(_deviceAdresses.EEPROM.FirstEmptyAdress + _deviceAdresses.Flash.PageSize);
-                                    flashPage = (ushort)(lastEEPROMAdress + numberLength);
+                                    endEEPROMAdress = (ushort)(lastEEPROMAdress + numberLength);
                                     // Throws ArgumentOutOfRangeException when the setup number is
                                     // longer than the 16 bytes reserved for it; the catch below
                                     // turns that into an update failure before any EEPROM write of
                                     // this block.
-                                    Array.Copy(Encoding.ASCII.GetBytes(_setupArticleNumberCharger), 0, setupNumber, 5, _setupArticleNumberCharger.Length);
+                                    Array.Copy(Encoding.ASCII.GetBytes(_setupArticleNumberCharger), 0, setupNumber, startIndex, _setupArticleNumberCharger.Length);
                                     _commands.Charger_WriteEEPROM(lastEEPROMAdress, setupNumber[byteCounter]);
                                 }
                                 catch (ArgumentOutOfRangeException)
@@ -1288,7 +1285,7 @@ namespace ZENVIRO
                             byteCounter++;
                             _presenter.ActualProgressValue++;
                             lastEEPROMAdress++;
-                            if (lastEEPROMAdress >= flashPage)
+                            if (lastEEPROMAdress >= endEEPROMAdress)
                             {
                                 _presenter.AddDetailsText("Verify device settings");
                                 updateChargerStates = UpdateChargerStates.VerifyLastPageInEEPROM;
@@ -1328,7 +1325,7 @@ namespace ZENVIRO
                             }
                             updateChargerStates = UpdateChargerStates.VerifySetupNumberAndFirmwareVersionInEEPROM;
 
-                            ReadMemory((ushort)(_deviceAdresses.EEPROM.FirstEmptyAdress + _deviceAdresses.Flash.PageSize), (ushort)numberLength, MemoryType.EEPROM);
+                            ReadMemory((ushort)(_deviceAdresses.EEPROM.FirstEmptyAdress + _deviceAdresses.Flash.PageSize), numberLength, MemoryType.EEPROM);
                             break;
 
                         case UpdateChargerStates.VerifySetupNumberAndFirmwareVersionInEEPROM:
@@ -1734,9 +1731,9 @@ namespace ZENVIRO
                     _deviceAdresses.Flash.PageSize = (ushort)ATmega16FlashAdr.PageSize;
                     //EEPROM
                     _deviceAdresses.EEPROM.FirstEmptyAdress = (ushort)ATmega16EEPROMAdr.FirstEmptyAdr;
-                    _deviceAdresses.EEPROM.FirmwareVersion = (ushort)(ATmega16EEPROMAdr.FirstEmptyAdr + 0x80);
-                    _deviceAdresses.EEPROM.BlockCustomerAndName = (ushort)(_deviceAdresses.EEPROM.FirmwareVersion + 3);
-                    _deviceAdresses.EEPROM.SetupArticleNumber = (ushort)(_deviceAdresses.EEPROM.BlockCustomerAndName + 2);
+                    _deviceAdresses.EEPROM.FirmwareVersion = (ushort)(ATmega16EEPROMAdr.FirstEmptyAdr + (ushort)ATmega16FlashAdr.PageSize);
+                    _deviceAdresses.EEPROM.BlockCustomerAndName = (ushort)(_deviceAdresses.EEPROM.FirmwareVersion + DataLength.FirmwareVersionLength);
+                    _deviceAdresses.EEPROM.SetupArticleNumber = (ushort)(_deviceAdresses.EEPROM.BlockCustomerAndName + DataLength.BlockCustomerAndNameLength);
                     _deviceAdresses.EEPROM.DeviceArticleNumber = 0x136;
                     _deviceAdresses.EEPROM.DeviceSerialNumber = 0x126;
                     //RAM
@@ -1765,9 +1762,9 @@ namespace ZENVIRO
                     _deviceAdresses.Flash.PageSize = (ushort)AT90Can32FlashAdr.PageSize;
                     //EEPROM
                     _deviceAdresses.EEPROM.FirstEmptyAdress = (ushort)AT90Can32EEPROMAdr.FirstEmptyAdr;
-                    _deviceAdresses.EEPROM.FirmwareVersion = (ushort)(AT90Can32EEPROMAdr.FirstEmptyAdr + 0x100);
-                    _deviceAdresses.EEPROM.BlockCustomerAndName = (ushort)(_deviceAdresses.EEPROM.FirmwareVersion + 3);
-                    _deviceAdresses.EEPROM.SetupArticleNumber = (ushort)(_deviceAdresses.EEPROM.BlockCustomerAndName + 2);
+                    _deviceAdresses.EEPROM.FirmwareVersion = (ushort)(AT90Can32EEPROMAdr.FirstEmptyAdr + (ushort)AT90Can32FlashAdr.PageSize);
+                    _deviceAdresses.EEPROM.BlockCustomerAndName = (ushort)(_deviceAdresses.EEPROM.FirmwareVersion + DataLength.FirmwareVersionLength);
+                    _deviceAdresses.EEPROM.SetupArticleNumber = (ushort)(_deviceAdresses.EEPROM.BlockCustomerAndName + DataLength.BlockCustomerAndNameLength);
                     _deviceAdresses.EEPROM.DeviceArticleNumber = 0x236;
                     _deviceAdresses.EEPROM.DeviceSerialNumber = 0x226;
                     //RAM
