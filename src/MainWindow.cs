@@ -79,7 +79,7 @@ namespace ZENVIRO
                 // need not be the executable's folder.
                 versionControlTextfile = new FileStream(CheckVersionControlTextFileName, FileMode.Open, FileAccess.Read);
             }
-            catch (System.Exception exc)
+            catch (System.Exception)
             {
                 return;
             }
