@@ -9,12 +9,11 @@ namespace ZENVIRO
         {
             MainWindow View;
             MainWindowPresenter Presenter;
-            Updater Update;
 
             View = new MainWindow();
             Presenter = new MainWindowPresenter(View);
             // The updater gets the presenter, so the presenter must exist first.
-            Update = new Updater(Presenter);
+            new Updater(Presenter);
             View.Show();
         }
     }
